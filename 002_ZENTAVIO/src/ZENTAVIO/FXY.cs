@@ -1,0 +1,7 @@
+namespace ZENTAVIO
+{
+    public class FXY : ZENTAVIO_File
+    {
+        private bool isArmA = false;
+    }
+}
