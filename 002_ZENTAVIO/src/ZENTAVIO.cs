@@ -209,7 +209,7 @@ namespace ZENTAVIO
 			this.memStream.Position = pMipMaps[pMipMaps.Count - 1];
 			this.memStream.Position += 4;
 			uint eofOffset = input.ReadByte() + ((uint)input.ReadByte() << 8) + ((uint)input.ReadByte() << 16);
-			this.pFileEnd = pMipMaps[pMipMaps.Count - 1] + eofOffset;
+			this.pFileEnd = pMipMaps[pMipMaps.Count - 1] + 7 + eofOffset + 6;
 		}
 
 		private void updateOffsTag()
@@ -735,8 +735,8 @@ namespace ZENTAVIO
 					Property_Tag tag = new Property_Tag();
 					tag.tagName = "#Property#";
 					tag.nBytes = tmp.nBytes;
-					tag.name = this.readAsciiz();
-					tag.value = this.readAsciiz();
+					tag.name = new string(input.ReadChars(64)).TrimEnd('\0');
+					tag.value = new string(input.ReadChars(64)).TrimEnd('\0');
 
 					return tag;
 				}

@@ -17,7 +17,7 @@ namespace PAADecompressor
                 if (ofd.ShowDialog() == DialogResult.OK)
                 {
                     PAA paa = new PAA(ofd.FileName);
-                    if (paa.getPAAType() != PAAType.DXT1 && paa.getPAAType() != PAAType.DXT5)
+                    if (paa.getPAAType() != PAAType.DXT1_COMPRESSED && paa.getPAAType() != PAAType.DXT5_COMPRESSED)
                         throw new Exception("PAA type currently not supported! type == " + Enum.GetName(paa.getPAAType().GetType(), paa.getPAAType()));
                     paa.decompress();
                     paa.writeToFile(Path.GetFileNameWithoutExtension(ofd.SafeFileName) + "_decompressed.paa");
@@ -28,7 +28,7 @@ namespace PAADecompressor
             if (args.Length == 1)
             {
                 PAA paa = new PAA(args[0]);
-                if (paa.getPAAType() != PAAType.DXT1 && paa.getPAAType() != PAAType.DXT5)
+                if (paa.getPAAType() != PAAType.DXT1_COMPRESSED && paa.getPAAType() != PAAType.DXT5_COMPRESSED)
                     throw new Exception("PAA type currently not supported! type == " + Enum.GetName(paa.getPAAType().GetType(), paa.getPAAType()));
                 paa.decompress();
                 paa.writeToFile(Path.GetFileNameWithoutExtension(args[0]) + "_decompressed.paa");
@@ -37,7 +37,7 @@ namespace PAADecompressor
             if (args.Length == 2)
             {
                 PAA paa = new PAA(args[0]);
-                if (paa.getPAAType() != PAAType.DXT1 && paa.getPAAType() != PAAType.DXT5)
+                if (paa.getPAAType() != PAAType.DXT1_COMPRESSED && paa.getPAAType() != PAAType.DXT5_COMPRESSED)
                     throw new Exception("PAA type currently not supported! type == " + Enum.GetName(paa.getPAAType().GetType(), paa.getPAAType()));
                 paa.decompress();
                 paa.writeToFile(args[1]);

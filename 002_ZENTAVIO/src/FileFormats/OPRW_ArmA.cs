@@ -190,7 +190,7 @@ namespace ZENTAVIO
 
             WRP_Elevation el = new WRP_Elevation();
             byte[] elev;
-            readLZO(gridX * gridY * 4, out elev);
+            readLZ(gridX * gridY * 4, out elev);
 
               System.IO.StreamWriter sr = new StreamWriter("ElevationBytes.txt");
               for (int i = 0; i < gridX * gridY * 4; ++i)
@@ -208,5 +208,94 @@ namespace ZENTAVIO
             return el;
         }
 
+        public override float[,] getPeaks()
+        {
+            memStream.Position = (long)pPeaks;
+            uint nPeaks = input.ReadUInt32();
+            float[,] peaks = new float[nPeaks, 3];
+            for (int i = 0; i < nPeaks; ++i)
+                for (int j = 0; j < 3; ++j)
+                    peaks[i, j] = input.ReadSingle();
+            return peaks;
+        }
+
+        public override ushort[,] getMaterialIndices()
+        {
+            memStream.Position = (long)pMaterialIndices;
+            ushort[,] matIndices = new ushort[texY, texX];
+            if (input.ReadBoolean())
+            {
+                //the root covers 8x4 cells, each further level 4x4 times more
+                uint width = 8, height = 4;
+                while (width < texX || height < texY)
+                {
+                    width *= 4;
+                    height *= 4;
+                }
+                fillMaterialIndices(matIndices, createTree(), 0, 0, width, height);
+            }
+            return matIndices;
+        }
+
+        private void fillMaterialIndices(ushort[,] matIndices, TreeNode node, uint x, uint y, uint width, uint height)
+        {
+            width /= 4;
+            height /= 4;
+            for (uint i = 0; i < 16; ++i)
+            {
+                uint childX = x + i % 4 * width;
+                uint childY = y + i / 4 * height;
+                if (node.children[i].children != null)
+                {
+                    fillMaterialIndices(matIndices, node.children[i], childX, childY, width, height);
+                    continue;
+                }
+                //a leaf holds 2x1 cells: low ushort for even x, high ushort for odd x
+                for (uint row = childY; row < childY + height && row < texY; ++row)
+                    for (uint col = childX; col < childX + width && col < texX; ++col)
+                        matIndices[row, col] = (ushort)(node.children[i].value >> (int)(col % 2 * 16));
+            }
+        }
+
+        public override string[] getMaterials()
+        {
+            memStream.Position = (long)pMaterials;
+            uint nMaterials = input.ReadUInt32();
+            string[] materials = new string[nMaterials];
+            for (int i = 0; i < nMaterials; ++i)
+            {
+                materials[i] = readAsciiz();
+                //material unknown
+                memStream.Position += 1;
+            }
+            return materials;
+        }
+
+        public override string[] getModels()
+        {
+            memStream.Position = (long)pModels;
+            uint nModels = input.ReadUInt32();
+            string[] models = new string[nModels];
+            for (int i = 0; i < nModels; ++i)
+                models[i] = readAsciiz();
+            return models;
+        }
+
+        public override WRP_Object[] getObjects()
+        {
+            string[] models = getModels();
+            memStream.Position = (long)pObjects;
+            WRP_Object[] objects = new WRP_Object[sizeObjects / 60];
+            for (int i = 0; i < objects.Length; ++i)
+            {
+                objects[i].ID = input.ReadUInt32();
+                objects[i].modelPath = models[input.ReadUInt32()];
+                objects[i].matrix = new float[12];
+                for (int j = 0; j < 12; ++j)
+                    objects[i].matrix[j] = input.ReadSingle();
+                input.ReadUInt32();
+            }
+            return objects;
+        }
     }
 }

@@ -69,6 +69,11 @@ namespace ZENTAVIO
         }
     }
 
+    public class raP_Value
+    {
+        public ConfigValueType dataType;
+    }
+
     public class raP_String : raP_Value
     {
         public string value;

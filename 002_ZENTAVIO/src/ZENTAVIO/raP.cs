@@ -25,6 +25,7 @@ namespace ZENTAVIO
             rootClass.className = Path.GetFileName(file);
             rootClass.inheritedFrom = readAsciiz();
             int nEntries = Helper.readCompressedUInt(input.BaseStream);
+            rootClass.entries = new ZENTAVIO.raP_Entry[nEntries];
             for (int i = 0; i < nEntries; i++)
                 rootClass.entries[i] = readRaPEntry();
 
@@ -36,6 +37,7 @@ namespace ZENTAVIO
         {
             ZENTAVIO.raP_Class thisClass = new ZENTAVIO.raP_Class();
             thisClass.className = readAsciiz();
+            long nextEntry = input.BaseStream.Position + 4;
             input.BaseStream.Position = (long)input.ReadUInt32();
             thisClass.inheritedFrom = readAsciiz();
 
@@ -44,10 +46,8 @@ namespace ZENTAVIO
             for (int i = 0; i < nEntries; i++)
                 thisClass.entries[i] = readRaPEntry();
 
-            // point to next class
-            input.BaseStream.Position = (long)input.ReadUInt32();
-
-            thisClass.nextClass = readRaPClass();
+            // point to next entry of the parent class
+            input.BaseStream.Position = nextEntry;
 
             return thisClass;
         }
