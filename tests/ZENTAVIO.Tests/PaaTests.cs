@@ -67,6 +67,9 @@ namespace ZENTAVIO.Tests
 
             Assert.Equal(0, Files.Run("PAADecompressor.exe", dir, out printed, "tex_compressed.paa", "back.paa"));
             Assert.Equal(original, File.ReadAllBytes(Path.Combine(dir, "back.paa")));
+            // a texture without LZO mipmaps comes out as it was
+            Assert.Equal(0, Files.Run("PAADecompressor.exe", dir, out printed, "tex.paa", "copy.paa"));
+            Assert.Equal(original, File.ReadAllBytes(Path.Combine(dir, "copy.paa")));
         }
 
         [Fact]
