@@ -85,13 +85,14 @@ namespace ZENTAVIO.Tests
             Assert.Equal("unknown OPRW version", Assert.Throws<Exception>(() => new OPRW_ArmA(WriteOprw(21))).Message);
         }
 
-        // 4x4 cells; 8WVR: float elevation, counted materials, named objects; 4WVR: ushort elevation, 512 materials, 76-byte names
-        static string WriteWvr(bool wvr8)
+        // 4x4 cells; 8WVR: 8x4 texture grid, float elevation, counted materials, named objects; 4WVR: ushort elevation, 512 materials, 76-byte names
+        static string WriteWvr(bool wvr8, bool allNamed)
         {
+            int texX = wvr8 ? 8 : 4;
             var ms = new MemoryStream();
             var w = new BinaryWriter(ms);
             w.Chars(wvr8 ? "8WVR" : "4WVR");
-            w.Write(4); w.Write(4);
+            w.Write(texX); w.Write(4);
             if (wvr8)
             {
                 w.Write(4); w.Write(4); w.Write(50f);
@@ -99,7 +100,7 @@ namespace ZENTAVIO.Tests
             }
             else
                 w.Write(Files.Bytes(Enumerable.Range(0, 16).Select(i => (ushort)(i * 2)).ToArray()));
-            w.Write(Files.Bytes(Enumerable.Range(0, 16).Select(i => (ushort)(i % 2)).ToArray()));
+            w.Write(Files.Bytes(Enumerable.Range(0, texX * 4).Select(i => (ushort)i).ToArray()));
             if (wvr8)
             {
                 w.Write(2); w.Write(0); w.Write(11); w.Chars("data\\tx.pac"); w.Write(0);
@@ -107,7 +108,8 @@ namespace ZENTAVIO.Tests
             else
             {
                 w.Chars("data\\sea.pac".PadRight(32, '\0'));
-                w.Chars("data\\tx.pac".PadRight(32 * 511, '\0'));
+                for (int i = 0; i < 511; i++)
+                    w.Chars((i == 0 || allNamed ? "data\\tx.pac" : "").PadRight(32, '\0'));
             }
             for (int id = 1; id <= 2; id++)
             {
@@ -125,18 +127,21 @@ namespace ZENTAVIO.Tests
         }
 
         [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void WVRGivesWhatWasWritten(bool wvr8)
+        [InlineData(true, false)]
+        [InlineData(false, false)]
+        [InlineData(false, true)]
+        public void WVRGivesWhatWasWritten(bool wvr8, bool allNamed)
         {
-            var world = new WVR(WriteWvr(wvr8));
+            var world = new WVR(WriteWvr(wvr8, allNamed));
 
             WRP_Elevation elevation = world.getElevation();
             Assert.Equal(30f, wvr8 ? elevation.floatArray[3, 3] : elevation.ushortArray[3, 3] / 1f);
             Assert.Equal(12f, wvr8 ? elevation.floatArray[1, 2] : elevation.ushortArray[1, 2] / 1f);
-            Assert.Equal(1, world.getMaterialIndices()[2, 1]);
-            Assert.Equal(0, world.getMaterialIndices()[2, 2]);
-            Assert.Equal(wvr8 ? new[] { "{ Empty }", "data\\tx.pac" } : new[] { "data\\sea.pac", "data\\tx.pac" }, world.getMaterials());
+            ushort[,] indices = world.getMaterialIndices();
+            int texX = wvr8 ? 8 : 4;
+            Assert.Equal(new[] { 4, texX }, new[] { indices.GetLength(0), indices.GetLength(1) });
+            Assert.Equal(2 * texX + 1, indices[2, 1]);
+            Assert.Equal(wvr8 ? new[] { "{ Empty }", "data\\tx.pac" } : new[] { "data\\sea.pac" }.Concat(Enumerable.Repeat("data\\tx.pac", allNamed ? 511 : 1)), world.getMaterials());
             WRP_Object[] objects = world.getObjects();
             Assert.Equal(2, objects.Length);
             Assert.Equal(2u, objects[1].ID);

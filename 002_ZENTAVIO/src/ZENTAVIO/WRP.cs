@@ -82,9 +82,9 @@ namespace ZENTAVIO
         public override ushort[,] getMaterialIndices()
         {
             memStream.Position = this.pMaterialIndices;
-            ushort[,] matIndices = new ushort[this.gridY, this.gridX];
-            for (uint z = 0; z < this.gridY; z++)
-                for (uint x = 0; x < this.gridX; x++)
+            ushort[,] matIndices = new ushort[this.texY, this.texX];
+            for (uint z = 0; z < this.texY; z++)
+                for (uint x = 0; x < this.texX; x++)
                     matIndices[z, x] = input.ReadUInt16();
             return matIndices;
         }
@@ -109,6 +109,7 @@ namespace ZENTAVIO
                     else
                         return materials.ToArray();
                 }
+                return materials.ToArray();
             }
             else
             {
@@ -128,7 +129,6 @@ namespace ZENTAVIO
                 }
                 return materials;
             }
-            return null;
         }
 
         public override WRP_Object[] getObjects()
