@@ -147,11 +147,12 @@ namespace ZENTAVIO
 
 		protected unsafe uint writeLZO(byte[] src)
 		{
-			byte[] tmp = new byte[src.Length];
-			byte[] wrkmem = new byte[src.Length];
+			byte[] tmp = new byte[src.Length + src.Length / 16 + 64 + 3];
+			byte[] wrkmem = new byte[14 * 16384 * 2];
 			uint dst_len;
 			fixed (byte* srcP = &src[0], tmpP = &tmp[0], wrkmemP = &wrkmem[0])
-				lzo1x_999_compress(srcP, (uint)src.Length, tmpP, out dst_len, (void*)wrkmemP);
+				if (lzo1x_999_compress(srcP, (uint)src.Length, tmpP, out dst_len, (void*)wrkmemP) != 0)
+					throw new Exception("LZO compression failed");
 
 			output.Write(tmp, 0, (int)dst_len);
 
@@ -160,11 +161,12 @@ namespace ZENTAVIO
 
 		protected unsafe uint compressLZO(byte[] src, out byte[] dst)
 		{
-			dst = new byte[src.Length];
-			byte[] wrkmem = new byte[src.Length];
+			dst = new byte[src.Length + src.Length / 16 + 64 + 3];
+			byte[] wrkmem = new byte[14 * 16384 * 2];
 			uint dst_len;
 			fixed (byte* srcP = &src[0], dstP = &dst[0], wrkmemP = &wrkmem[0])
-				lzo1x_999_compress(srcP, (uint)src.Length, dstP, out dst_len, (void*)wrkmemP);
+				if (lzo1x_999_compress(srcP, (uint)src.Length, dstP, out dst_len, (void*)wrkmemP) != 0)
+					throw new Exception("LZO compression failed");
 
 			return dst_len;
 		}

@@ -9,8 +9,8 @@ namespace ZENTAVIO.Tests
     {
         const int nPoints = 86; // 1032 bytes of points: compressed
 
-        // one LOD: a triangle and a quad in one section, texture, material, one UV set, a property and a selection
-        static string WriteOdol(uint version, string signature = "ODOL")
+        // one LOD: a triangle and a quad in one section (quadOnly: the section holds only the quad), texture, material, one UV set, a property and a selection
+        static string WriteOdol(uint version, string signature = "ODOL", bool quadOnly = false)
         {
             bool v48 = version == 48;
             var ms = new MemoryStream();
@@ -34,7 +34,7 @@ namespace ZENTAVIO.Tests
             w.Write(2); w.Write(18); w.Write((ushort)0);
             w.Write((byte)3); w.Write(Files.Bytes(new ushort[] { 0, 1, 2 }));
             w.Write((byte)4); w.Write(Files.Bytes(new ushort[] { 0, 1, 2, 3 }));
-            w.Write(1); w.Write(0); w.Write(18); w.Write(new byte[12]); w.Write((short)0); w.Write(new byte[4]); w.Write((short)0); w.Write(new byte[14]);
+            w.Write(1); w.Write(quadOnly ? 8 : 0); w.Write(18); w.Write(new byte[12]); w.Write((short)0); w.Write(new byte[4]); w.Write((short)0); w.Write(new byte[14]);
             w.Write(1); w.Z("sel"); w.Write(1); w.Write((ushort)1); w.Write(0); w.Write(false); w.Write(0);
             w.Write(2); w.Write(Files.Bytes(new ushort[] { 2, 3 })); w.Write(0);
             w.Write(1); w.Z("class"); w.Z("house");
@@ -88,20 +88,21 @@ namespace ZENTAVIO.Tests
         }
 
         [Theory]
-        [InlineData(40u)]
-        [InlineData(48u)]
-        public void ODOLConvertedToMLODReadsBack(uint version)
+        [InlineData(40u, false)]
+        [InlineData(48u, false)]
+        [InlineData(48u, true)] // the triangle is in no section: the quad is face 0
+        public void ODOLConvertedToMLODReadsBack(uint version, bool quadOnly)
         {
             string output = Path.Combine(Files.NewFolder(), "mlod.p3d");
-            new MLOD(output, new ODOL40(WriteOdol(version)));
+            new MLOD(output, new ODOL40(WriteOdol(version, "ODOL", quadOnly)));
 
             var lod = Assert.Single((LOD_P3DM[])Files.Field(new MLOD(output), "p3dmLods"));
 
             Assert.Equal(1f, lod.lodType.resolution);
             Assert.Equal(nPoints, lod.points.Length);
             Assert.Equal(85.5f, lod.points[85].y);
-            Assert.Equal(2, lod.faces.Length);
-            Face quad = lod.faces[1];
+            Assert.Equal(quadOnly ? 1 : 2, lod.faces.Length);
+            Face quad = lod.faces[lod.faces.Length - 1];
             Assert.Equal(4u, quad.nVertices);
             Assert.Equal(new[] { 3, 2, 1, 0 }, quad.vertices.Select(v => v.pointIndex));
             Assert.Equal(new[] { 0f, 1f, 0f, 1f }, quad.vertices.Select(v => v.u));
@@ -109,12 +110,14 @@ namespace ZENTAVIO.Tests
             Assert.Equal("tex.paa", quad.texture);
             Assert.Equal("mat.rvmat", quad.material);
             Assert.Equal(new[] { "#UVSet#", "#Property#", "sel", "#EndOfFile#" }, lod.tags.Select(t => t.tagName));
-            Assert.Equal(new float[,] { { 1, 2 }, { 0, 1 }, { 1, 0 } }, ((UVSet_Tag)lod.tags[0]).faceUVs[0]);
+            if (!quadOnly)
+                Assert.Equal(new float[,] { { 1, 2 }, { 0, 1 }, { 1, 0 } }, ((UVSet_Tag)lod.tags[0]).faceUVs[0]);
+            Assert.Equal(new float[,] { { 0, 0 }, { 1, 2 }, { 0, 1 }, { 1, 0 } }, ((UVSet_Tag)lod.tags[0]).faceUVs[lod.faces.Length - 1]);
             var property = (Property_Tag)lod.tags[1];
             Assert.Equal(new[] { "class", "house" }, new[] { property.name, property.value });
             var selection = (NamedSelection_Tag)lod.tags[2];
             Assert.Equal(new[] { 2, 3 }, Enumerable.Range(0, nPoints).Where(i => selection.points[i]));
-            Assert.Equal(new[] { false, true }, selection.faces);
+            Assert.Equal(quadOnly ? new[] { true } : new[] { false, true }, selection.faces);
         }
 
         [Fact]

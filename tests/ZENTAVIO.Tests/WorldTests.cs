@@ -85,7 +85,7 @@ namespace ZENTAVIO.Tests
             Assert.Equal("unknown OPRW version", Assert.Throws<Exception>(() => new OPRW_ArmA(WriteOprw(21))).Message);
         }
 
-        // 4x4 cells; 8WVR: 8x4 texture grid, float elevation, counted materials, named objects; 4WVR: ushort elevation, 512 materials, 76-byte names
+        // 4x4 cells; 8WVR: 8x4 texture grid, float elevation, counted materials (allNamed: the first is not empty), named objects; 4WVR: ushort elevation, 512 materials, 76-byte names
         static string WriteWvr(bool wvr8, bool allNamed)
         {
             int texX = wvr8 ? 8 : 4;
@@ -103,7 +103,12 @@ namespace ZENTAVIO.Tests
             w.Write(Files.Bytes(Enumerable.Range(0, texX * 4).Select(i => (ushort)i).ToArray()));
             if (wvr8)
             {
-                w.Write(2); w.Write(0); w.Write(11); w.Chars("data\\tx.pac"); w.Write(0);
+                w.Write(2);
+                if (allNamed)
+                {
+                    w.Write(12); w.Chars("data\\sea.pac");
+                }
+                w.Write(0); w.Write(11); w.Chars("data\\tx.pac"); w.Write(0);
             }
             else
             {
@@ -128,6 +133,7 @@ namespace ZENTAVIO.Tests
 
         [Theory]
         [InlineData(true, false)]
+        [InlineData(true, true)]
         [InlineData(false, false)]
         [InlineData(false, true)]
         public void WVRGivesWhatWasWritten(bool wvr8, bool allNamed)
@@ -141,7 +147,7 @@ namespace ZENTAVIO.Tests
             int texX = wvr8 ? 8 : 4;
             Assert.Equal(new[] { 4, texX }, new[] { indices.GetLength(0), indices.GetLength(1) });
             Assert.Equal(2 * texX + 1, indices[2, 1]);
-            Assert.Equal(wvr8 ? new[] { "{ Empty }", "data\\tx.pac" } : new[] { "data\\sea.pac" }.Concat(Enumerable.Repeat("data\\tx.pac", allNamed ? 511 : 1)), world.getMaterials());
+            Assert.Equal(wvr8 ? new[] { allNamed ? "data\\sea.pac" : "{ Empty }", "data\\tx.pac" } : new[] { "data\\sea.pac" }.Concat(Enumerable.Repeat("data\\tx.pac", allNamed ? 511 : 1)), world.getMaterials());
             WRP_Object[] objects = world.getObjects();
             Assert.Equal(2, objects.Length);
             Assert.Equal(2u, objects[1].ID);

@@ -804,6 +804,7 @@ namespace ZENTAVIO
 
             Section[] sections = getSections(odol);
             List<Face> faces = new List<Face>();
+            int[] faceOfPolygon = Enumerable.Repeat(-1, polys.Length).ToArray();//polygons in no section give no face
             for (int i = 0; i < sections.Length; ++i)
             {
                 uint[] faceIndices = sections[i].faceIndices;
@@ -831,6 +832,7 @@ namespace ZENTAVIO
                         face.vertices[vertex].v = uv0[face.vertices[vertex].pointIndex, 1];
 
                     }
+                    faceOfPolygon[pfaceIndex] = faces.Count;
                     faces.Add(face);
 
                 }
@@ -860,12 +862,15 @@ namespace ZENTAVIO
                 uint totalNVertices = 0;
                 for (int i = 0; i < polys.Length; ++i)
                 {
-                    uvSets_Tag.faceUVs[i] = new float[polys[i].Length, 2];
+                    int face = faceOfPolygon[i];
+                    if (face == -1)
+                        continue;
+                    uvSets_Tag.faceUVs[face] = new float[polys[i].Length, 2];
 
                     for (int j = 0; j < polys[i].Length; ++j)
                     {
-                        uvSets_Tag.faceUVs[i][j, 0] = (float)buffer[polys[i][j], 0];
-                        uvSets_Tag.faceUVs[i][j, 1] = (float)buffer[polys[i][j], 1];
+                        uvSets_Tag.faceUVs[face][j, 0] = (float)buffer[polys[i][j], 0];
+                        uvSets_Tag.faceUVs[face][j, 1] = (float)buffer[polys[i][j], 1];
                         totalNVertices += 8;
                     }
                 }
@@ -902,7 +907,9 @@ namespace ZENTAVIO
                 namedSelectionTag.faces = new bool[p3dm.nFaces];
                 for (int j = 0; j < selections[i].selFaces.Length; ++j)
                 {
-                    namedSelectionTag.faces[selections[i].selFaces[j]] = true;
+                    int face = faceOfPolygon[selections[i].selFaces[j]];
+                    if (face != -1)
+                        namedSelectionTag.faces[face] = true;
                 }
                 p3dm.tags.Add(namedSelectionTag);
             }

@@ -51,8 +51,9 @@ namespace ZENTAVIO
                 uint pos = 4;
                 for (int i = 0; i < nMaterials; i++)
                 {
-                    pos += input.ReadUInt32() + 8;
-                    memStream.Position = pMaterials + pos - 4;
+                    uint nBytes = input.ReadUInt32();
+                    pos += nBytes + (i == 0 && nBytes == 0 ? 4u : 8u);
+                    memStream.Position = pMaterials + pos;
                 }
                 this.pObjects = (uint)memStream.Position;
             }
