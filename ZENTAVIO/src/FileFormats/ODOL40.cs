@@ -247,8 +247,8 @@ namespace ZENTAVIO
             tmp.pLodItems = (uint)memStream.Position;
 
             #region LodItem Section (skipable, just for info)
-            uint unknown6 = input.ReadUInt32();
-            readLZ(unknown6 * 4, out data);
+            uint nLodItems = input.ReadUInt32();
+            readLZ(nLodItems * 4, out data);
             #endregion
 
             #region Used Bone Start (skipable)
@@ -267,18 +267,18 @@ namespace ZENTAVIO
 
             #region PointFlags section
             //begin of PointFlags section
-            uint unknown8 = input.ReadUInt32();
-            bool isUnknownsDefault = input.ReadBoolean();
+            uint nPoints = input.ReadUInt32();
+            bool pointFlagsAreDefault = input.ReadBoolean();
 
-            if (isUnknownsDefault)
+            if (pointFlagsAreDefault)
             {
                 byte[] def = input.ReadBytes(4);
-                byte[] unknown9 = Helper.getDefaultFill(def, unknown8 * 4);
-                Helper.dumpData(file + "_pntProps(Default)_" + tmp.lodType.resolution, unknown9);
+                byte[] pointFlags = Helper.getDefaultFill(def, nPoints * 4);
+                Helper.dumpData(file + "_pntProps(Default)_" + tmp.lodType.resolution, pointFlags);
             }
             else
             {
-                readLZ(unknown8 * 4, out data);
+                readLZ(nPoints * 4, out data);
                 Helper.dumpData(file + "_pntProps_" + tmp.lodType.resolution, data);
             }
 
@@ -370,8 +370,8 @@ namespace ZENTAVIO
             for (int i = 0; i < nSections; ++i)
             {
                 memStream.Position += 26;
-                short materi10 = input.ReadInt16();
-                if (materi10 == -1)
+                short materialIndex = input.ReadInt16();
+                if (materialIndex == -1)
                 {
                     memStream.Position += 15;
                 }
@@ -390,8 +390,8 @@ namespace ZENTAVIO
             {
                 string selectionName = readAsciiz();//selectionname
                 //selected faces
-                uint unknownIntSel = input.ReadUInt32();
-                readLZ2(unknownIntSel * 2);
+                uint sizeOfSelectedFaces = input.ReadUInt32();
+                readLZ2(sizeOfSelectedFaces * 2);
                                           
                 memStream.Position += 5;
                 //selected vertecies
@@ -425,8 +425,8 @@ namespace ZENTAVIO
             for (int i = 0; i < nKeyFrames; ++i)
             {
                 memStream.Position += 4;
-                unknown8 = input.ReadUInt32();
-                memStream.Position += unknown8 * 12;
+                nPoints = input.ReadUInt32();
+                memStream.Position += nPoints * 12;
             }
             #endregion
 
@@ -574,8 +574,8 @@ namespace ZENTAVIO
                     selections[i].selPoints[j] = BitConverter.ToUInt16(unLZSSed, j * 2);
                 }
 
-                uint UNKNOWN = input.ReadUInt32();
-                readLZ2(UNKNOWN);
+                uint nUnknownBytes = input.ReadUInt32();
+                readLZ2(nUnknownBytes);
             }
             return selections;
         }
@@ -613,7 +613,7 @@ namespace ZENTAVIO
             for (int i = 0; i < indexSize; ++i)
             {
                 materials[i] = readAsciiz();
-                uint raPType = input.ReadUInt32();
+                uint materialType = input.ReadUInt32();
                 memStream.Position += 116;
                 readAsciiz();
                 memStream.Position += 8;
@@ -630,7 +630,7 @@ namespace ZENTAVIO
                 {
                     memStream.Position += 52;
                 }
-                if (raPType == 0x0a)
+                if (materialType == 0x0a)
                 {
                     memStream.Position += 4;
                     readAsciiz();
