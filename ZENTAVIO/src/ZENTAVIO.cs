@@ -82,7 +82,7 @@ namespace ZENTAVIO
 		protected uint readLZO(uint sizeOut, out byte[] outBuf)
 		{
 			uint pos = this.decoder.readLZO(this.memStream.GetBuffer(), out outBuf, sizeOut, (ulong)this.memStream.Position);
-			this.memStream.Position += (long)pos;
+			this.memStream.Position += pos;
 
 			return pos;
 		}
@@ -91,7 +91,7 @@ namespace ZENTAVIO
 		{
 			byte[] keep;
 			uint pos = this.decoder.readLZO(this.memStream.GetBuffer(), out keep, sizeOut, (ulong)this.memStream.Position);
-			this.memStream.Position += (long)pos;
+			this.memStream.Position += pos;
 			BinaryReader r = new BinaryReader(new MemoryStream(keep));
 			outBuf = new float[sizeOut / 4];
 			for (int i = 0; i < sizeOut / 4; i++)
@@ -151,7 +151,7 @@ namespace ZENTAVIO
 			byte[] wrkmem = new byte[14 * 16384 * 2];
 			uint dst_len;
 			fixed (byte* srcP = &src[0], tmpP = &tmp[0], wrkmemP = &wrkmem[0])
-				if (lzo1x_999_compress(srcP, (uint)src.Length, tmpP, out dst_len, (void*)wrkmemP) != 0)
+				if (lzo1x_999_compress(srcP, (uint)src.Length, tmpP, out dst_len, wrkmemP) != 0)
 					throw new Exception("LZO compression failed");
 
 			output.Write(tmp, 0, (int)dst_len);
@@ -165,7 +165,7 @@ namespace ZENTAVIO
 			byte[] wrkmem = new byte[14 * 16384 * 2];
 			uint dst_len;
 			fixed (byte* srcP = &src[0], dstP = &dst[0], wrkmemP = &wrkmem[0])
-				if (lzo1x_999_compress(srcP, (uint)src.Length, dstP, out dst_len, (void*)wrkmemP) != 0)
+				if (lzo1x_999_compress(srcP, (uint)src.Length, dstP, out dst_len, wrkmemP) != 0)
 					throw new Exception("LZO compression failed");
 
 			return dst_len;
@@ -460,7 +460,7 @@ namespace ZENTAVIO
 			for (int i = 0; i < nBones; i++)
 				this.readAsciiz();
 			uint nSelections = input.ReadUInt32();
-			this.memStream.Position += (uint)(4 * nSelections);
+			this.memStream.Position += 4 * nSelections;
 			this.pFrames = (uint)this.memStream.Position;
 
 			for (int i = 0; i < nFrames; i++)
@@ -612,9 +612,9 @@ namespace ZENTAVIO
 				}
 				else
 				{
-					for (int j = 0; j < (uint)p3dm.nPoints; j++)
+					for (int j = 0; j < p3dm.nPoints; j++)
 						output.Write(((NamedSelection_Tag)(tags[i])).points[j]);
-					for (int j = 0; j < (uint)p3dm.nFaces; j++)
+					for (int j = 0; j < p3dm.nFaces; j++)
 						output.Write(((NamedSelection_Tag)(tags[i])).faces[j]);
 				}
 			}
@@ -748,7 +748,7 @@ namespace ZENTAVIO
 					tag.tagName = "#SharpEdges#";
 					tag.nBytes = tmp.nBytes;
 					tag.pointIndices = new uint[tag.nBytes / 8, 2];
-					for (int i = 0; i < (uint)(tag.nBytes / 8); i++)
+					for (int i = 0; i < tag.nBytes / 8; i++)
 					{
 						tag.pointIndices[i, 0] = input.ReadUInt32();
 						tag.pointIndices[i, 1] = input.ReadUInt32();

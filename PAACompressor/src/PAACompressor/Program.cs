@@ -17,7 +17,7 @@ namespace PAACompressor
                 if ( openFileDialog1.ShowDialog() == DialogResult.OK)
                 {
                     PAA file = new PAA(openFileDialog1.FileName);
-                    if ((int)file.getPAAType() != (int)PAAType.DXT1_COMPRESSED && (int)file.getPAAType() != (int)PAAType.DXT5_COMPRESSED)
+                    if (file.getPAAType() != PAAType.DXT1_COMPRESSED && file.getPAAType() != PAAType.DXT5_COMPRESSED)
                         throw new System.Exception("PAA type currently not supported! type == " + Enum.GetName(file.getPAAType().GetType(), file.getPAAType()));
                     file.compress();
                     file.writeToFile(Path.GetFileNameWithoutExtension(openFileDialog1.SafeFileName) + "_compressed.paa");
@@ -26,7 +26,7 @@ namespace PAACompressor
             if (args.Length == 1)
             {
                 PAA file = new PAA(args[0]);
-                if ((int)file.getPAAType() != (int)PAAType.DXT1_COMPRESSED && (int)file.getPAAType() != (int)PAAType.DXT5_COMPRESSED)
+                if (file.getPAAType() != PAAType.DXT1_COMPRESSED && file.getPAAType() != PAAType.DXT5_COMPRESSED)
                     throw new System.Exception("PAA type currently not supported! type == " + Enum.GetName(file.getPAAType().GetType(), file.getPAAType()));
                 file.compress();
                 file.writeToFile(Path.GetFileNameWithoutExtension(args[0]) + "_compressed.paa");
@@ -34,7 +34,7 @@ namespace PAACompressor
             if (args.Length == 2)
             {
                 PAA file = new PAA(args[0]);
-                if ((int)file.getPAAType() != (int)PAAType.DXT1_COMPRESSED && (int)file.getPAAType() != (int)PAAType.DXT5_COMPRESSED)
+                if (file.getPAAType() != PAAType.DXT1_COMPRESSED && file.getPAAType() != PAAType.DXT5_COMPRESSED)
                     throw new System.Exception("PAA type currently not supported! type == " + Enum.GetName(file.getPAAType().GetType(), file.getPAAType()));
                 file.compress();
                 file.writeToFile(args[1]);

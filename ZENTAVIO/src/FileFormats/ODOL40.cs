@@ -124,7 +124,7 @@ namespace ZENTAVIO
                 //skip names and offsets
                 for (int anim = 0; anim < nAnims; ++anim)
                 {
-                    AnimTypes animType = (AnimTypes)(int)input.ReadUInt32(); // animationType
+                    AnimTypes animType = (AnimTypes)input.ReadUInt32(); // animationType
                     usedAnims[anim] = animType;
                     readAsciiz();//skip animation name
                     readAsciiz();//skip selection name
@@ -869,8 +869,8 @@ namespace ZENTAVIO
 
                     for (int j = 0; j < polys[i].Length; ++j)
                     {
-                        uvSets_Tag.faceUVs[face][j, 0] = (float)buffer[polys[i][j], 0];
-                        uvSets_Tag.faceUVs[face][j, 1] = (float)buffer[polys[i][j], 1];
+                        uvSets_Tag.faceUVs[face][j, 0] = buffer[polys[i][j], 0];
+                        uvSets_Tag.faceUVs[face][j, 1] = buffer[polys[i][j], 1];
                         totalNVertices += 8;
                     }
                 }

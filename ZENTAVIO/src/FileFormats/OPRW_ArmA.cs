@@ -97,13 +97,13 @@ namespace ZENTAVIO
             //skip textures and matindices
             pMaterialIndices = pPeaks + 3 * 4 * nTxt + 4;//skip peaks and textures
 
-            memStream.Position = (long)pMaterialIndices;
+            memStream.Position = pMaterialIndices;
             uint storedBytesMatIndices = 1;
             if (input.ReadBoolean())
                 storedBytesMatIndices += skipGridCompressed();
 
             pPackedRandom = pMaterialIndices + storedBytesMatIndices;
-            memStream.Position = (long)pPackedRandom;
+            memStream.Position = pPackedRandom;
             if (format == WRP_Format.OPRW24)
                 pPackedBytes1 = pPackedRandom + readLZ2(gridX * gridY);
             else
@@ -159,19 +159,19 @@ namespace ZENTAVIO
 
             sizeObjects = input.ReadUInt32();
 
-            pUnknownGrid4 = (uint)(pUnknownGrid3 + unknownGrid3Size + 4);
+            pUnknownGrid4 = pUnknownGrid3 + unknownGrid3Size + 4;
 
             uint unknownGrid4Size = 1;
             if (input.ReadBoolean())
                 unknownGrid4Size += skipGridCompressed();
 
-            memStream.Position = (long)pUnknownGrid4 + unknownGrid4Size;
+            memStream.Position = pUnknownGrid4 + unknownGrid4Size;
 
             sizeMapInfo = input.ReadUInt32();
 
             pPackedBytes2 = (uint)memStream.Position;//data in LZO comp.
 
-            pPackedBytes3 = (uint)(pPackedBytes2 + readLZ2(texX * texY));
+            pPackedBytes3 = pPackedBytes2 + readLZ2(texX * texY);
             readLZ2(gridX * gridY);
 
             maxObjectId = input.ReadUInt32();
@@ -186,7 +186,7 @@ namespace ZENTAVIO
 
         public override WRP_Elevation getElevation()
         {
-            memStream.Position = (long)pElevation;
+            memStream.Position = pElevation;
 
             WRP_Elevation el = new WRP_Elevation();
             byte[] elev;
@@ -210,7 +210,7 @@ namespace ZENTAVIO
 
         public override float[,] getPeaks()
         {
-            memStream.Position = (long)pPeaks;
+            memStream.Position = pPeaks;
             uint nPeaks = input.ReadUInt32();
             float[,] peaks = new float[nPeaks, 3];
             for (int i = 0; i < nPeaks; ++i)
@@ -221,7 +221,7 @@ namespace ZENTAVIO
 
         public override ushort[,] getMaterialIndices()
         {
-            memStream.Position = (long)pMaterialIndices;
+            memStream.Position = pMaterialIndices;
             ushort[,] matIndices = new ushort[texY, texX];
             if (input.ReadBoolean())
             {
@@ -259,7 +259,7 @@ namespace ZENTAVIO
 
         public override string[] getMaterials()
         {
-            memStream.Position = (long)pMaterials;
+            memStream.Position = pMaterials;
             uint nMaterials = input.ReadUInt32();
             string[] materials = new string[nMaterials];
             for (int i = 0; i < nMaterials; ++i)
@@ -273,7 +273,7 @@ namespace ZENTAVIO
 
         public override string[] getModels()
         {
-            memStream.Position = (long)pModels;
+            memStream.Position = pModels;
             uint nModels = input.ReadUInt32();
             string[] models = new string[nModels];
             for (int i = 0; i < nModels; ++i)
@@ -284,7 +284,7 @@ namespace ZENTAVIO
         public override WRP_Object[] getObjects()
         {
             string[] models = getModels();
-            memStream.Position = (long)pObjects;
+            memStream.Position = pObjects;
             WRP_Object[] objects = new WRP_Object[sizeObjects / 60];
             for (int i = 0; i < objects.Length; ++i)
             {

@@ -38,7 +38,7 @@ namespace ZENTAVIO
             ZENTAVIO.raP_Class thisClass = new ZENTAVIO.raP_Class();
             thisClass.className = readAsciiz();
             long nextEntry = input.BaseStream.Position + 4;
-            input.BaseStream.Position = (long)input.ReadUInt32();
+            input.BaseStream.Position = input.ReadUInt32();
             thisClass.inheritedFrom = readAsciiz();
 
             int nEntries = Helper.readCompressedUInt(input.BaseStream);
