@@ -93,8 +93,7 @@ namespace ZENTAVIO
             #region unknown struct 1
             //skip 1 byte
             memStream.Position += 1;
-            bool unknownBool = input.ReadBoolean();
-            if (unknownBool)
+            if (input.ReadBoolean())
             {
                 //skip 1 byte
                 memStream.Position += 1;
@@ -388,7 +387,7 @@ namespace ZENTAVIO
             uint nSelections = input.ReadUInt32();
             for (int sel = 0; sel < nSelections; ++sel)
             {
-                string selectionName = readAsciiz();//selectionname
+                readAsciiz();//skip selection name
                 //selected faces
                 uint sizeOfSelectedFaces = input.ReadUInt32();
                 readLZ2(sizeOfSelectedFaces * 2);
@@ -414,8 +413,8 @@ namespace ZENTAVIO
             for (int i = 0; i < nProperties; ++i)
             {
                 //named property
-                string propertyName = readAsciiz();
-                string propertyValue = readAsciiz();
+                readAsciiz();//skip property name
+                readAsciiz();//skip property value
             }
 
             tmp.pKeyFrames = (uint)memStream.Position;
