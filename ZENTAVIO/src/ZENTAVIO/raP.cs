@@ -25,7 +25,7 @@ namespace ZENTAVIO
             rootClass.className = Path.GetFileName(file);
             rootClass.inheritedFrom = readAsciiz();
             int nEntries = Helper.readCompressedUInt(input.BaseStream);
-            rootClass.entries = new ZENTAVIO.raP_Entry[nEntries];
+            rootClass.entries = new raP_Entry[nEntries];
             for (int i = 0; i < nEntries; i++)
                 rootClass.entries[i] = readRaPEntry();
 
@@ -33,16 +33,16 @@ namespace ZENTAVIO
                 throw new Exception("enumOffset inconsistent");
         }
 
-        private ZENTAVIO.raP_Class readRaPClass()
+        private raP_Class readRaPClass()
         {
-            ZENTAVIO.raP_Class thisClass = new ZENTAVIO.raP_Class();
+            raP_Class thisClass = new raP_Class();
             thisClass.className = readAsciiz();
             long nextEntry = input.BaseStream.Position + 4;
             input.BaseStream.Position = input.ReadUInt32();
             thisClass.inheritedFrom = readAsciiz();
 
             int nEntries = Helper.readCompressedUInt(input.BaseStream);
-            thisClass.entries = new ZENTAVIO.raP_Entry[nEntries];
+            thisClass.entries = new raP_Entry[nEntries];
             for (int i = 0; i < nEntries; i++)
                 thisClass.entries[i] = readRaPEntry();
 
@@ -52,43 +52,43 @@ namespace ZENTAVIO
             return thisClass;
         }
 
-        private ZENTAVIO.raP_Entry readRaPEntry()
+        private raP_Entry readRaPEntry()
         {
-            ZENTAVIO.raP_Entry entry;
-            ZENTAVIO.ConfigEntryType entryType = (ZENTAVIO.ConfigEntryType)(input.ReadByte());
+            raP_Entry entry;
+            ConfigEntryType entryType = (ConfigEntryType)(input.ReadByte());
 
             switch (entryType)
             {
-                case ZENTAVIO.ConfigEntryType.EmbeddedClass:
+                case ConfigEntryType.EmbeddedClass:
                     entry = readRaPClass();
                     break;
-                case ZENTAVIO.ConfigEntryType.Attribute:
-                    entry = new ZENTAVIO.raP_Attribute();
-                    entry.entryType = ZENTAVIO.ConfigEntryType.Attribute;
-                    ZENTAVIO.ConfigValueType valueType = (ZENTAVIO.ConfigValueType)input.ReadByte();
-                    ((ZENTAVIO.raP_Attribute)entry).attributeName = readAsciiz();
-                    ((ZENTAVIO.raP_Attribute)entry).value = readRaPValue(valueType);
+                case ConfigEntryType.Attribute:
+                    entry = new raP_Attribute();
+                    entry.entryType = ConfigEntryType.Attribute;
+                    ConfigValueType valueType = (ConfigValueType)input.ReadByte();
+                    ((raP_Attribute)entry).attributeName = readAsciiz();
+                    ((raP_Attribute)entry).value = readRaPValue(valueType);
                     break;
-                case ZENTAVIO.ConfigEntryType.ArrayAttribute:
-                    entry = new ZENTAVIO.raP_Attribute();
-                    entry.entryType = ZENTAVIO.ConfigEntryType.ArrayAttribute;
-                    ((ZENTAVIO.raP_Attribute)entry).attributeName = readAsciiz();
-                    ((ZENTAVIO.raP_Attribute)entry).value = new ZENTAVIO.raP_Array();
-                    ZENTAVIO.raP_Array array = (ZENTAVIO.raP_Array)(((ZENTAVIO.raP_Attribute)entry).value);
+                case ConfigEntryType.ArrayAttribute:
+                    entry = new raP_Attribute();
+                    entry.entryType = ConfigEntryType.ArrayAttribute;
+                    ((raP_Attribute)entry).attributeName = readAsciiz();
+                    ((raP_Attribute)entry).value = new raP_Array();
+                    raP_Array array = (raP_Array)(((raP_Attribute)entry).value);
                     array.nItems = (uint)Helper.readCompressedUInt(input.BaseStream);
-                    array.items = new ZENTAVIO.raP_Value[array.nItems];
+                    array.items = new raP_Value[array.nItems];
                     for (int i = 0; i < array.nItems; i++)
-                        array.items[i] = readRaPValue((ZENTAVIO.ConfigValueType)input.ReadByte());
+                        array.items[i] = readRaPValue((ConfigValueType)input.ReadByte());
                     break;
-                case ZENTAVIO.ConfigEntryType.ExternalClass:
-                    entry = new ZENTAVIO.raP_SimpleClass();
-                    entry.entryType = ZENTAVIO.ConfigEntryType.ExternalClass;
-                    ((ZENTAVIO.raP_SimpleClass)entry).className = readAsciiz();
+                case ConfigEntryType.ExternalClass:
+                    entry = new raP_SimpleClass();
+                    entry.entryType = ConfigEntryType.ExternalClass;
+                    ((raP_SimpleClass)entry).className = readAsciiz();
                     break;
-                case ZENTAVIO.ConfigEntryType.DeleteClass:
-                    entry = new ZENTAVIO.raP_SimpleClass();
-                    entry.entryType = ZENTAVIO.ConfigEntryType.DeleteClass;
-                    ((ZENTAVIO.raP_SimpleClass)entry).className = readAsciiz();
+                case ConfigEntryType.DeleteClass:
+                    entry = new raP_SimpleClass();
+                    entry.entryType = ConfigEntryType.DeleteClass;
+                    ((raP_SimpleClass)entry).className = readAsciiz();
                     break;
                 default:
                     throw new Exception("unknown ConfigEntryType encountered: " + entryType);
@@ -96,38 +96,38 @@ namespace ZENTAVIO
             return entry;
         }
 
-        private ZENTAVIO.raP_Value readRaPValue(ConfigValueType dataType)
+        private raP_Value readRaPValue(ConfigValueType dataType)
         {
-            ZENTAVIO.raP_Value value;
+            raP_Value value;
             switch (dataType)
             {
                 case ConfigValueType.String:
-                    value = new ZENTAVIO.raP_String();
-                    value.dataType = ZENTAVIO.ConfigValueType.String;
-                    ((ZENTAVIO.raP_String)value).value = readAsciiz();
+                    value = new raP_String();
+                    value.dataType = ConfigValueType.String;
+                    ((raP_String)value).value = readAsciiz();
                     break;
                 case ConfigValueType.Float:
-                    value = new ZENTAVIO.raP_Float();
-                    value.dataType = ZENTAVIO.ConfigValueType.Float;
-                    ((ZENTAVIO.raP_Float)value).value = input.ReadSingle();
+                    value = new raP_Float();
+                    value.dataType = ConfigValueType.Float;
+                    ((raP_Float)value).value = input.ReadSingle();
                     break;
                 case ConfigValueType.Integer:
-                    value = new ZENTAVIO.raP_Integer();
-                    value.dataType = ZENTAVIO.ConfigValueType.Integer;
-                    ((ZENTAVIO.raP_Integer)value).value = input.ReadInt32();
+                    value = new raP_Integer();
+                    value.dataType = ConfigValueType.Integer;
+                    ((raP_Integer)value).value = input.ReadInt32();
                     break;
                 case ConfigValueType.Array:
-                    value = new ZENTAVIO.raP_Array();
-                    value.dataType = ZENTAVIO.ConfigValueType.Array;
-                    ((ZENTAVIO.raP_Array)value).nItems = (uint)Helper.readCompressedUInt(input.BaseStream);
-                    ((ZENTAVIO.raP_Array)value).items = new ZENTAVIO.raP_Value[((ZENTAVIO.raP_Array)value).nItems];
-                    for (int i = 0; i < ((ZENTAVIO.raP_Array)value).nItems; i++)
-                        ((ZENTAVIO.raP_Array)value).items[i] = readRaPValue((ZENTAVIO.ConfigValueType)input.ReadByte());
+                    value = new raP_Array();
+                    value.dataType = ConfigValueType.Array;
+                    ((raP_Array)value).nItems = (uint)Helper.readCompressedUInt(input.BaseStream);
+                    ((raP_Array)value).items = new raP_Value[((raP_Array)value).nItems];
+                    for (int i = 0; i < ((raP_Array)value).nItems; i++)
+                        ((raP_Array)value).items[i] = readRaPValue((ConfigValueType)input.ReadByte());
                     break;
                 case ConfigValueType.Variable:
-                    value = new ZENTAVIO.raP_String();
-                    value.dataType = ZENTAVIO.ConfigValueType.Variable;
-                    ((ZENTAVIO.raP_String)value).value = readAsciiz();
+                    value = new raP_String();
+                    value.dataType = ConfigValueType.Variable;
+                    ((raP_String)value).value = readAsciiz();
                     break;
                 default:
                     throw new Exception("unknown ConfigValueType encountered: " + dataType);
